@@ -154,12 +154,12 @@ namespace Costura
 
         static AssemblyLoader()
         {
-            checksums.Add("costura32.webview2loader.dll", "1C8E44BA217DE20D238F784E88A37FCB6ACFDD4E");
-            checksums.Add("costura64.webview2loader.dll", "C22761638FB9320C6148F4821A455E1FF7B8EF7E");
+            checksums.Add("costura32.webview2loader.dll", "4992F889460DA4C97F8F8C33634A0A2F1CE17B76");
+            checksums.Add("costura64.webview2loader.dll", "39D44B999C1D89C36136804A373D4D427BC7D679");
             checksums.Add("costura.costura.dll.compressed", "1BB14967938D99E768AF208FB54668109E81ABBB");
-            checksums.Add("costura.microsoft.web.webview2.core.dll.compressed", "CB7742991072BBA2ECEEDB21A2CE92F2286B6EE2");
-            checksums.Add("costura.microsoft.web.webview2.winforms.dll.compressed", "F12D42C6D5E6EE344BBDD95EC4CBFF7D62F5BF57");
-            checksums.Add("costura.microsoft.web.webview2.wpf.dll.compressed", "AB93C4232B28FD6CDA9AACE668B01AA1D7C6925E");
+            checksums.Add("costura.microsoft.web.webview2.core.dll.compressed", "4176D5607859817A0B44A253C34F7EDB3A46F21E");
+            checksums.Add("costura.microsoft.web.webview2.winforms.dll.compressed", "3CD10E0AFDD7955716A83D5F5D59859C6F7C7353");
+            checksums.Add("costura.microsoft.web.webview2.wpf.dll.compressed", "515C6C1627775CE5149B410F4B19A2F25B41B2A8");
 
             preload32List.Add("costura32.webview2loader.dll");
             preload64List.Add("costura64.webview2loader.dll");

@@ -9,6 +9,14 @@ namespace svgViewer
     public partial class App : Application
     {
         /// <summary>
+        /// Unpacks the embedded WebView2 libraries before any window is built.
+        /// </summary>
+        static App()
+        {
+            Costura.AssemblyLoader.Attach();
+        }
+
+        /// <summary>
         /// Both windows are built on every start and both read the arguments; only the one chosen
         /// below is shown.
         /// </summary>
