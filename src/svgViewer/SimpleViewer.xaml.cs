@@ -10,6 +10,7 @@
  */
 using Microsoft.Web.WebView2.Core;
 using System;
+using System.IO;
 using System.IO.Compression;
 using System.Windows;
 
@@ -59,8 +60,9 @@ namespace svgViewer
                     /////FILE MODE
                     if (eargs[0] == "-url") { file = eargs[1]; }
                     else { file = eargs[0]; }
-                    // The Uri constructor needs an absolute address or path; a relative one throws
-                    // and ends the app.
+                    // The Uri constructor needs an absolute address or path, so a file named by a
+                    // relative path is opened by its full path; web addresses pass as they are.
+                    if (File.Exists(file)) { file = Path.GetFullPath(file); }
                     GridWeb.Source = new Uri(file);
                 }
             }
