@@ -89,7 +89,7 @@ namespace svgViewer
             {
                 MessageBox.Show(ex.ToString());
                 //Error page
-                GridWeb.NavigateToString("data:text/html,<!DOCTYPE html><center><h1>Can't play JSON SVG animation.</h1></center>" + Environment.NewLine + "Validate your JSON!" + Environment.NewLine + "Error: " + ex.Message);
+                GridWeb.NavigateToString("<!DOCTYPE html><center><h1>Can't play JSON SVG animation.</h1></center>Validate your JSON!<br>Error: " + ex.Message);
                 JsonCode.Text = "";
             }
 
