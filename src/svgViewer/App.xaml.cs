@@ -23,7 +23,7 @@ namespace svgViewer
         private void App_Startup(object sender, StartupEventArgs e)
         {
             simpleViewer BasicViewer = new simpleViewer(e);
-            advancedViewer FullViewr = new advancedViewer(e);
+            advancedViewer FullViewer = new advancedViewer(e);
 
             if (e.Args != null && e.Args.Length > 0)
             {
@@ -50,7 +50,7 @@ namespace svgViewer
                                 {
                                     if (Path.GetExtension(e.Args[0]).ToUpper() == ".JSON")
                                     {
-                                        FullViewr.Show();
+                                        FullViewer.Show();
                                     }
                                     else
                                     {
@@ -65,16 +65,16 @@ namespace svgViewer
                             {
                                 // A path that does not exist opens the JSON window, which then
                                 // shows a not-found page.
-                                FullViewr.Show();
+                                FullViewer.Show();
                             }
                         }
                     }
-                    catch (Exception) { FullViewr.Show(); }
+                    catch (Exception) { FullViewer.Show(); }
                 }
             }
             else
             {
-                FullViewr.Show();
+                FullViewer.Show();
             }
         }
     }
