@@ -1,4 +1,3 @@
-///File: App.xaml.cs
 using System;
 using System.CodeDom.Compiler;
 using System.IO;
@@ -79,4 +78,3 @@ namespace svgViewer
         }
     }
 }
-///End of file: App.xaml.cs

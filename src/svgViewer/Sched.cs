@@ -1,4 +1,4 @@
-/* Scheduler.cs
+/* Sched.cs
  * Simple coroutine scheduler.
  */
 

@@ -1,4 +1,3 @@
-///File: PropertyResource.cs
 namespace svgViewer.Properties {
     /// <summary>
     ///   A strongly-typed resource class, for looking up localized strings, etc.
@@ -54,4 +53,3 @@ namespace svgViewer.Properties {
         }
     }
 }
-///End of file: PropertyResource.cs

@@ -1,4 +1,3 @@
-///File: PropertySettings.cs
 namespace svgViewer.Properties {
     
     
@@ -27,4 +26,3 @@ namespace svgViewer.Properties {
         }
     }
 }
-///End of file: PropertySettings.cs
