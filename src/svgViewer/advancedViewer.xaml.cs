@@ -39,15 +39,14 @@ namespace svgViewer
             
         }
 
-        //This Load Ascending resource from Assembly (no matter the namespace)
+        //This loads an embedded resource from the assembly (no matter the namespace)
         public string ReadResource(string name)
         {
             // Determine path
             var assembly = Assembly.GetExecutingAssembly();
-            string resourcePath = name;
             // Single throws when no resource name or more than one ends with the given text, e.g.
             // "min.js" would match both jquery.min.js and lottie.min.js.
-            resourcePath = assembly.GetManifestResourceNames()
+            string resourcePath = assembly.GetManifestResourceNames()
                 .Single(str => str.EndsWith(name));
 
             using (Stream stream = assembly.GetManifestResourceStream(resourcePath))
@@ -83,7 +82,7 @@ namespace svgViewer
                 var code = @"<!DOCTYPE html><html><head><meta http-equiv='x-UA-Compatible' content='IE=9'/><title>SVG View</title><style>html{margin: 0; padding: 0;}body,html{width: 100%; height: 100%; overflow: hidden; background-color: transparent;}body{background-size: cover;background-position: center;}#svgContainer{max-width: 100%; max-height: 100%; background-color: transparent; position: absolute; top: 0; left: 0; right: 0; bottom: 0; margin: auto;}</style><script type='text/javascript'>" + jquery + "</script><script type='text/javascript'>" + lottie + @"</script></head><body> <div id='svgContainer'></div><script type='text/javascript'>var svgContainer=document.getElementById('svgContainer');var animItem=bodymovin.loadAnimation({wrapper: svgContainer, animType: 'svg', renderer: 'svg', loop: true, autoplay: true, animationData: JSON.parse('" + EscapeJsString(jsonInput) + @"')});</script></body></html>";
                 
                 //Insert the code
-                GridWeb.NavigateToString(code.ToString());
+                GridWeb.NavigateToString(code);
             }
             catch (Exception ex)
             {
