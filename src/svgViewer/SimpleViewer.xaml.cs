@@ -11,7 +11,6 @@
 using Microsoft.Web.WebView2.Core;
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Windows;
 
 namespace svgViewer
